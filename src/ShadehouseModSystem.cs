@@ -12,10 +12,8 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Client;
 using Vintagestory.API.Server;
 using System.Reflection.Emit;
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 using HarmonyPatcher;
 using System.Runtime.CompilerServices;
@@ -40,6 +38,9 @@ namespace Shadehouse
             if (ShadehouseConfig.LeavesGiveShade)
                 api.RegisterBlockBehaviorClass("ShadeLeaves", typeof(Code.Patches.ShadeLeaves));
             harmony = new Harmony("shadehouse");
+            // In single player both sides start in one process: patch once, or postfixes run twice.
+            if (Harmony.HasAnyPatches("shadehouse"))
+                return;
             harmony.PatchCategory("ShadehouseBase");
             if (api.ModLoader.IsModEnabled("fromgoldencombs"))
                 harmony.PatchCategory("Shadehouse-FGC");

@@ -60,7 +60,7 @@ namespace Shadehouse.Code.Patches
 
             // Remove old instructions, splice in new ones
             instList.RemoveRange(index, 11);
-            instList.AddRange(newInstList);
+            instList.InsertRange(index, newInstList);
 
             return instList;
         }

@@ -9,7 +9,6 @@ using System.Text;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 using Vintagestory.API.Server;
 using Vintagestory.API.Client;

@@ -6,9 +6,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent.Mechanics;
 using Vintagestory.API.Server;
 using Vintagestory.API.Client;
 
