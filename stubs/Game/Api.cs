@@ -57,14 +57,14 @@ namespace Vintagestory.API.Datastructures
         public JsonObject(JToken token) { this.token = token; }
 
         public JsonObject this[string key] => new JsonObject((token as JObject)?[key]);
-        public bool AsBool(bool defaultValue = false) => token?.Type == JTokenType.Boolean ? (bool)token : defaultValue;
+        public bool AsBool() => token?.Type == JTokenType.Boolean && (bool)token;
     }
 
     public class TreeAttribute
     {
         readonly Dictionary<string, bool> bools = new();
         public void SetBool(string key, bool value) => bools[key] = value;
-        public bool GetBool(string key, bool defaultValue = false) => bools.GetValueOrDefault(key, defaultValue);
+        public bool GetBool(string key) => bools.GetValueOrDefault(key);
     }
 
     public class QueueOfInt

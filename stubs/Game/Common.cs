@@ -127,7 +127,7 @@ namespace Vintagestory.API.Common
     /// </summary>
     public class World : ICachingBlockAccessor
     {
-        public static readonly Block Air = new Block { Code = "air" };
+        static readonly Block Air = new Block { Code = "air" };
         public readonly Dictionary<(int X, int Y, int Z), Block> Blocks = new();
         public readonly TreeAttribute Config = new TreeAttribute();
         public int SunBrightness = 24;
