@@ -15,7 +15,6 @@ namespace FromGoldenCombs.BlockEntities
     {
         public static Room RoomAt(BlockEntity be) => be.Api.ModLoader.GetModSystem<RoomRegistry>().GetRoomForPosition(be.Pos);
         public static float OutdoorTemperature(BlockEntity be) => be.Api.World.BlockAccessor.GetClimateAt(be.Pos).Temperature;
-        public static int Greenhouse(Room room) => room != null && room.SkylightCount > room.NonSkylightCount && room.ExitCount == 0 ? 1 : 0;
     }
 
     public class BECeramicBroodPot : BlockEntity
@@ -28,7 +27,7 @@ namespace FromGoldenCombs.BlockEntities
             Temperature = Hive.OutdoorTemperature(this) + GetGreenhouseBonus();
         }
 
-        public int CalculateRoomness(Room room) => Hive.Greenhouse(room);
+        public int CalculateRoomness(Room room) => Room.GreenhouseRoomness(room);
         public float GetGreenhouseBonus() => _roomness > 0 ? 5 : 0;
 
         public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)
@@ -48,7 +47,7 @@ namespace FromGoldenCombs.BlockEntities
             Temperature = Hive.OutdoorTemperature(this) + GetGreenhouseBonus();
         }
 
-        public int CalculateRoomness(Room room) => Hive.Greenhouse(room);
+        public int CalculateRoomness(Room room) => Room.GreenhouseRoomness(room);
         public float GetGreenhouseBonus() => _roomness > 0 ? 5 : 0;
 
         public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)
@@ -68,7 +67,7 @@ namespace FromGoldenCombs.BlockEntities
             Temperature = Hive.OutdoorTemperature(this) + GetGreenhouseBonus();
         }
 
-        public int CalculateRoomness(Room room) => Hive.Greenhouse(room);
+        public int CalculateRoomness(Room room) => Room.GreenhouseRoomness(room);
         public float GetGreenhouseBonus() => _roomness > 0 ? 5 : 0;
 
         public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)

@@ -23,6 +23,10 @@ namespace Vintagestory.GameContent
         public bool IsSmallRoom;
         public Cuboidi Location;
         public byte[] PosInRoom;
+
+        /// <summary>The game's greenhouse rule: 1 for a closed room with more skylight than not, else 0.</summary>
+        public static int GreenhouseRoomness(Room room) =>
+            room != null && room.SkylightCount > room.NonSkylightCount && room.ExitCount == 0 ? 1 : 0;
     }
 
     public class ChunkRooms { }
@@ -183,11 +187,7 @@ namespace Vintagestory.GameContent
             Temperature = temperatureSum / hours;
         }
 
-        int GetRoomness()
-        {
-            Room room = msFarming.Roomreg?.GetRoomForPosition(upPos);
-            return room != null && room.SkylightCount > room.NonSkylightCount && room.ExitCount == 0 ? 1 : 0;
-        }
+        int GetRoomness() => Room.GreenhouseRoomness(msFarming.Roomreg?.GetRoomForPosition(upPos));
 
         /// <summary>Called when a player joins.</summary>
         public void SendFullUpdateToClient(ICoreServerAPI sapi, IServerPlayer player) => MarkDirty();
@@ -260,10 +260,6 @@ namespace Vintagestory.GameContent
         public override void OnTick(float dt) =>
             Blockentity.Temperature = Api.World.BlockAccessor.GetClimateAt(Blockentity.Pos).Temperature + getGreenhouseTempBonus();
 
-        float getGreenhouseTempBonus()
-        {
-            Room room = roomreg?.GetRoomForPosition(Blockentity.Pos);
-            return room != null && room.SkylightCount > room.NonSkylightCount && room.ExitCount == 0 ? 5 : 0;
-        }
+        float getGreenhouseTempBonus() => 5 * Room.GreenhouseRoomness(roomreg?.GetRoomForPosition(Blockentity.Pos));
     }
 }

@@ -17,9 +17,8 @@ public class BlockEntityTests
     /// <summary>The report's header and info lines for the block entity at x, 1, z.</summary>
     public static string[] Entry(string report, int x, int z = 1)
     {
-        var lines = report.Split('\n');
-        return lines.SkipWhile(l => !l.Contains($" at {x}, 1, {z}:")).Take(1)
-            .Concat(lines.SkipWhile(l => !l.Contains($" at {x}, 1, {z}:")).Skip(1).TakeWhile(l => l.StartsWith("  "))).ToArray();
+        var lines = report.Split('\n').SkipWhile(l => !l.Contains($" at {x}, 1, {z}:")).ToArray();
+        return lines.Take(1).Concat(lines.Skip(1).TakeWhile(l => l.StartsWith("  "))).ToArray();
     }
 
     [Theory]
