@@ -189,8 +189,9 @@ namespace Vintagestory.GameContent
 
         int GetRoomness() => Room.GreenhouseRoomness(msFarming.Roomreg?.GetRoomForPosition(upPos));
 
-        /// <summary>Called when a player joins.</summary>
-        public void SendFullUpdateToClient(ICoreServerAPI sapi, IServerPlayer player) => MarkDirty();
+        /// <summary>Called when a player joins: sends this entity's full state to that player.</summary>
+        public void SendFullUpdateToClient(ICoreServerAPI sapi, IServerPlayer player) =>
+            Api.Logger.Notification($"{GetType().Name} at {Pos}: full update sent to the player");
     }
 
     /// <summary>Farmland; its crop grows in the cell above.</summary>

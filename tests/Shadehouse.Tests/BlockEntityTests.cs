@@ -50,14 +50,17 @@ public class BlockEntityTests
     }
 
     [Fact]
-    public void AJoiningPlayerIsSentOnlyTheRoomnessThatChanged()
+    public void AJoiningPlayerGetsEveryFullUpdateButOnlyAChangedRoomnessMarksDirty()
     {
         using Host host = Worlds.Start(Worlds.Sample);
         string joined = Worlds.Console(host.JoinPlayer);
         Assert.Equal(4, joined.Split("sent to the clients").Length - 1);
         Assert.Contains("BlockEntitySoilNutrition at 2, 1, 1 sent", joined);
+        Assert.Equal(6, joined.Split("full update sent to the player").Length - 1);
         Assert.Equal(-1, ((BlockEntitySoilNutrition)host.Entities[1].Entity).Roomness);
-        Assert.Equal("", Worlds.Console(host.JoinPlayer));
+        string again = Worlds.Console(host.JoinPlayer);
+        Assert.DoesNotContain("sent to the clients", again);
+        Assert.Equal(6, again.Split("full update sent to the player").Length - 1);
     }
 
     [Fact]

@@ -3,7 +3,7 @@
  * cooling, is added to the climate used for growth, and removes a rain-map height check from it.
  * The GetRoomness prefix returns the extended roomness for extended rooms and otherwise runs the
  * original. The SendFullUpdateToClient prefix recomputes roomness through that method, then stores
- * it and marks the entity dirty when it changed.
+ * it and marks the entity dirty when it changed, before the original sends the full update.
  */
 using HarmonyLib;
 using System.Collections.Generic;
@@ -138,9 +138,8 @@ namespace Shadehouse.Code.Patches
                 __instance.MarkDirty();
             }
 
-            // The original method is always skipped, and the sapi and player arguments are not
-            // used.
-            return false;
+            // The original method then sends the full update to the player.
+            return true;
         }
 
 
