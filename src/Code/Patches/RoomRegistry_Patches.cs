@@ -40,12 +40,12 @@ public static class RoomRegistry_Patches
         // as unvisited, so the shared arrays never need clearing.
         int iteration = ++___iteration;
         ___currentVisited[index] = iteration;
-        // num sums cooling retention, num2 sums non-cooling retention plus out-of-world faces,
-        // num3 counts sunlit columns and num4 counts shade-roofed columns.
-        int num = 0;
-        int num2 = 0;
-        int num3 = 0;
-        int num4 = 0;
+        // The wall counts sum retention, with out-of-world faces counted as non-cooling; the sky
+        // counts are per column: sunlit, shade-roofed or unlit.
+        int coolingWallCount = 0;
+        int nonCoolingWallCount = 0;
+        int skylightCount = 0;
+        int shadeRoofCount = 0;
         int nonSkylightCount = 0;
         int exitcount = 0;
         blockAccess.Begin();
@@ -59,9 +59,9 @@ public static class RoomRegistry_Patches
         int offsetX = pos.X - 14;
         int offsetY = pos.Y - 14;
         int offsetZ = pos.Z - 14;
-        // blockPos walks to each neighbour in turn while blockPos2 keeps the cell being expanded.
+        // blockPos walks to each neighbour in turn while cellPos keeps the cell being expanded.
         BlockPos blockPos = new(pos.dimension);
-        BlockPos blockPos2 = new(pos.dimension);
+        BlockPos cellPos = new(pos.dimension);
         while (queueOfInt.Count > 0)
         {
             int value = queueOfInt.Dequeue();
@@ -69,7 +69,7 @@ public static class RoomRegistry_Patches
             int yOffset = (value >> 5) & 31;
             int zOffset = value & 31;
             blockPos.Set(offsetX + xOffset, offsetY + yOffset, offsetZ + zOffset);
-            blockPos2.Set(blockPos);
+            cellPos.Set(blockPos);
             // One else branch is enough because min never exceeds max on any axis.
             if (xOffset < minX)
                 minX = xOffset;
@@ -83,24 +83,24 @@ public static class RoomRegistry_Patches
                 minZ = zOffset;
             else if (zOffset > maxZ)
                 maxZ = zOffset;
-            Block block = blockAccess.GetBlock(blockPos2);
+            Block block = blockAccess.GetBlock(cellPos);
             // Each face is tested first on the cell's own block and then on the neighbour, and any
             // non-zero retention makes that direction a wall the fill never passes.
             foreach (var blockFacing in BlockFacing.ALLFACES)
             {
                 blockFacing.IterateThruFacingOffsets(blockPos);
-                int retention = block.GetRetention(blockPos2, blockFacing, EnumRetentionType.Heat);
+                int retention = block.GetRetention(cellPos, blockFacing, EnumRetentionType.Heat);
                 if (block.Id != 0 && retention != 0)
                 {
                     switch (retention)
                     {
                         // Negative retention counts as cooling and is added as its absolute value,
-                        // so -2 adds 2 to num.
+                        // so -2 adds 2 to coolingWallCount.
                         case < 0:
-                            num -= retention;
+                            coolingWallCount -= retention;
                             continue;
                         default:
-                            num2 += retention;
+                            nonCoolingWallCount += retention;
                             continue;
                     }
                 }
@@ -108,23 +108,23 @@ public static class RoomRegistry_Patches
                 // A neighbour outside the valid world counts as one non-cooling wall face.
                 if (!blockAccess.IsValidPos(blockPos))
                 {
-                    num2++;
+                    nonCoolingWallCount++;
                     continue;
                 }
 
-                Block block2 = blockAccess.GetBlock(blockPos);
+                Block neighbourBlock = blockAccess.GetBlock(blockPos);
                 // This stays false once any neighbour lookup hits an unloaded chunk.
                 chunksLoaded &= blockAccess.LastChunkLoaded;
-                retention = block2.GetRetention(blockPos, blockFacing.Opposite, EnumRetentionType.Heat);
+                retention = neighbourBlock.GetRetention(blockPos, blockFacing.Opposite, EnumRetentionType.Heat);
                 if (retention != 0)
                 {
                     switch (retention)
                     {
                         case < 0:
-                            num -= retention;
+                            coolingWallCount -= retention;
                             continue;
                         default:
-                            num2 += retention;
+                            nonCoolingWallCount += retention;
                             continue;
                     }
                 }
@@ -158,17 +158,17 @@ public static class RoomRegistry_Patches
                 if (___currentVisited[index] == iteration)
                     continue;
                 ___currentVisited[index] = iteration;
-                int num5 = (xOffset * 29) + zOffset;
+                int columnIndex = (xOffset * 29) + zOffset;
                 // The sky check runs once per XZ column per call, on the first cell of that column
                 // to be reached.
-                if (___skyLightXZChecked[num5] < iteration)
+                if (___skyLightXZChecked[columnIndex] < iteration)
                 {
-                    ___skyLightXZChecked[num5] = iteration;
+                    ___skyLightXZChecked[columnIndex] = iteration;
                     // Near-full sunlight marks the column as open to the sky unless a shade block
                     // lies above it.
                     if (blockAccess.GetLightLevel(blockPos, EnumLightLevelType.OnlySunLight) >= ___api.World.SunBrightness - 1)
                     {
-                        bool flag5 = false;
+                        bool isShaded = false;
                         var blockPosCopy = blockPos.Copy();
 
                         // Any block with its shade attribute set within 14 cells, starting at the
@@ -179,18 +179,18 @@ public static class RoomRegistry_Patches
                             var attributes = blockAccess.GetBlock(blockPosCopy).GetAttributes(blockAccess, blockPosCopy);
                             if (attributes != null)
                             {
-                                flag5 = attributes["shade"].AsBool();
-                                if (flag5) break;
+                                isShaded = attributes["shade"].AsBool();
+                                if (isShaded) break;
                             }
                             blockPosCopy.Y++;
                         }
-                        if (flag5)
+                        if (isShaded)
                         {
-                            num4++;
+                            shadeRoofCount++;
                         }
                         else
                         {
-                            num3++;
+                            skylightCount++;
                         }
                     }
                     else
@@ -203,29 +203,29 @@ public static class RoomRegistry_Patches
                 queueOfInt.Enqueue((xOffset << 10) | (yOffset << 5) | zOffset);
             }
         }
-        const int c = 29;
-        int radiusX = maxX - minX + 1;
-        int radiusY = maxY - minY + 1;
-        int radiusZ = maxZ - minZ + 1;
+        const int cubeSize = 29;
+        int sizeX = maxX - minX + 1;
+        int sizeY = maxY - minY + 1;
+        int sizeZ = maxZ - minZ + 1;
         // The bitset holds one bit per cell of the bounding box, rounded up to whole bytes: a
         // 3×2×4 box has 24 cells and needs 3 bytes.
-        byte[] posInRoomFlat = new byte[(radiusX * radiusY * radiusZ + 7) / 8];
+        byte[] posInRoomFlat = new byte[(sizeX * sizeY * sizeZ + 7) / 8];
         int visitedCount = 0;
 
-        for (int dx = 0; dx < radiusX; dx++)
+        for (int dx = 0; dx < sizeX; dx++)
         {
-            for (int dy = 0; dy < radiusY; dy++)
+            for (int dy = 0; dy < sizeY; dy++)
             {
                 // This is the visited-array position for this x and y at minZ, and dz then steps
                 // along z.
-                index = ((((dx + minX) * c) + dy + minY) * c) + minZ;
-                for (int dz = 0; dz < radiusZ; dz++)
+                index = ((((dx + minX) * cubeSize) + dy + minY) * cubeSize) + minZ;
+                for (int dz = 0; dz < sizeZ; dz++)
                 {
                     if (___currentVisited[index + dz] == iteration)
                     {
                         // The bitset orders cells x fastest, then z, then y, which differs from
                         // the visited-array order.
-                        int idx = (dy * radiusZ + dz) * radiusX + dx;
+                        int idx = (dy * sizeZ + dz) * sizeX + dx;
                         posInRoomFlat[idx / 8] |= (byte)(1 << (idx % 8));
                         visitedCount++;
                     }
@@ -234,11 +234,11 @@ public static class RoomRegistry_Patches
         }
         // A room is small when every extent is at most 7, or when it has at most 150 cells and one
         // extent of up to 9.
-        bool isSmall = radiusX <= 7 && radiusY <= 7 && radiusZ <= 7;
+        bool isSmall = sizeX <= 7 && sizeY <= 7 && sizeZ <= 7;
         if (!isSmall)
         {
             if (visitedCount <= 150 && (
-                ((radiusX <= 9 && radiusY <= 7 && radiusZ <= 7) || (radiusX <= 7 && radiusY <= 9 && radiusZ <= 7) || (radiusX <= 7 && radiusY <= 7 && radiusZ <= 9))))
+                ((sizeX <= 9 && sizeY <= 7 && sizeZ <= 7) || (sizeX <= 7 && sizeY <= 9 && sizeZ <= 7) || (sizeX <= 7 && sizeY <= 7 && sizeZ <= 9))))
             {
                 isSmall = true;
             }
@@ -247,10 +247,10 @@ public static class RoomRegistry_Patches
         // lookup hit an unloaded chunk.
         RoomExtended newRoom = new()
         {
-            CoolingWallCount = num,
-            NonCoolingWallCount = num2,
-            SkylightCount = num3,
-            shadeRoofCount = num4,
+            CoolingWallCount = coolingWallCount,
+            NonCoolingWallCount = nonCoolingWallCount,
+            SkylightCount = skylightCount,
+            shadeRoofCount = shadeRoofCount,
             NonSkylightCount = nonSkylightCount,
             ExitCount = exitcount,
             AnyChunkUnloaded = (!chunksLoaded) ? 1 : 0,
