@@ -98,10 +98,10 @@ namespace HarmonyPatcher
                 startIndex = reverse ? list.Count - 1 : 0;
             for (int i = startIndex; reverse ? i >= 0 : i < list.Count; i += reverse ? -1 : 1)
             {
-                if (list[i].opcode.Equals(OpCodes.Ldloc_S) && list[i].operand is LocalBuilder 
-                    && ((LocalBuilder)list[i].operand).LocalType == localType)
+                if (list[i].opcode.Equals(OpCodes.Ldloc_S) && list[i].operand is LocalBuilder local
+                    && local.LocalType == localType)
                 {
-                    return (LocalBuilder)list[i].operand;
+                    return local;
                 }
             }
 

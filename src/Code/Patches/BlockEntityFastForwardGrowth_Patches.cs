@@ -97,8 +97,7 @@ namespace Shadehouse.Code.Patches
         /// </summary>
         static void GetTempBonus(int roomness, ClimateCondition conds)
         {
-            int bonus = RoomExtended.getTemperatureBonus(roomness);
-            conds.Temperature += bonus;
+            conds.Temperature += RoomExtended.getTemperatureBonus(roomness);
         }
 
         [HarmonyPatch("GetRoomness")]

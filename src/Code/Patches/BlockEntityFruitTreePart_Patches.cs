@@ -35,15 +35,13 @@ namespace Shadehouse.Code.Patches
                 return;
 
             int roomness = 0;
-            if (startingRoom is RoomExtended roomnessExtended)
-                roomness = roomnessExtended.GetRoomness();
+            if (startingRoom is RoomExtended roomExt)
+                roomness = roomExt.GetRoomness();
             else
             {
                 // The vanilla greenhouse rule raises roomness from 0 to 1; ordinary rooms never
                 // get -1.
-                if ((startingRoom is Room roomActual ? roomActual.SkylightCount : 0) > 
-                    (startingRoom is Room roomActual1 ? roomActual1.NonSkylightCount : 0) 
-                    && (startingRoom is Room roomActual3 ? roomActual3.ExitCount : 0) == 0)
+                if (startingRoom.SkylightCount > startingRoom.NonSkylightCount && startingRoom.ExitCount == 0)
                     roomness++;
             }
 

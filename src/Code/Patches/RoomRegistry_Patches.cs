@@ -245,7 +245,7 @@ public static class RoomRegistry_Patches
         }
         // IsSmallRoom also requires zero exits, and AnyChunkUnloaded is 1 when any neighbour
         // lookup hit an unloaded chunk.
-        RoomExtended newRoom = new()
+        __result = new RoomExtended()
         {
             CoolingWallCount = coolingWallCount,
             NonCoolingWallCount = nonCoolingWallCount,
@@ -258,7 +258,6 @@ public static class RoomRegistry_Patches
             PosInRoom = posInRoomFlat,
             IsSmallRoom = isSmall && exitcount == 0
         };
-        __result = newRoom;
         return false;
     }
 }
