@@ -128,12 +128,12 @@ namespace Shadehouse.Code.Patches
             // The reflection call to GetRoomness goes through the prefix above, so an extended
             // room yields its -1, 0 or 1; the MethodInfo is looked up once and kept in the static
             // field.
-            int roomnessBefore = (int)getRoomness.Invoke(__instance, null);
+            int roomnessNow = (int)getRoomness.Invoke(__instance, null);
             // Only a changed value is stored and marked dirty; e.g. a stored 1 and a recomputed -1
             // sets -1 and calls MarkDirty.
-            if (___roomness != roomnessBefore)
+            if (___roomness != roomnessNow)
             {
-                ___roomness = roomnessBefore;
+                ___roomness = roomnessNow;
                 __instance.MarkDirty();
             }
 

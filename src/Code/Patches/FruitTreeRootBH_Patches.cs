@@ -22,11 +22,11 @@ namespace Shadehouse.Code.Patches
             // A null room registry, or no room at this position, leads past both checks to a bonus
             // of 0.
             Room startingRoom = ___roomreg?.GetRoomForPosition(___Blockentity.Pos);
-            if (startingRoom is RoomExtended fromCore)
+            if (startingRoom is RoomExtended roomExt)
             {
                 // This can be the configured greenhouse or shadehouse bonus, or 0 for a room with
                 // exits.
-                __result = fromCore.getTemperatureBonus();
+                __result = roomExt.getTemperatureBonus();
                 return false; // skip original method
             }
             // Is greenhouse? +8 C heatstrike temp bonus

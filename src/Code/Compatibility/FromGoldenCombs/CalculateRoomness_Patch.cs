@@ -20,16 +20,16 @@ namespace Shadehouse.Code.Compatibility.FromGoldenCombs;
 public static class CalculateRoomness_Patch
 {
     [HarmonyTargetMethods]
-    static IEnumerable<MethodBase> CalculateMethods()
+    static IEnumerable<MethodBase> TargetMethods()
     {
-        Assembly fgcAss = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(assembly => assembly.GetName().Name == "FromGoldenCombs");
-        if (fgcAss is null) throw new MissingSatelliteAssemblyException(
+        Assembly fgcAssembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(assembly => assembly.GetName().Name == "FromGoldenCombs");
+        if (fgcAssembly is null) throw new MissingSatelliteAssemblyException(
             "BECeramicBroodPot_Patches - FGC mod is loaded but could not find FromGoldenCombs Assembly"
         );
 
-        yield return AccessTools.Method(fgcAss.GetType("FromGoldenCombs.BlockEntities.BECeramicBroodPot"), "CalculateRoomness");
-        yield return AccessTools.Method(fgcAss.GetType("FromGoldenCombs.BlockEntities.BEFGCBeehive"), "CalculateRoomness");
-        yield return AccessTools.Method(fgcAss.GetType("FromGoldenCombs.BlockEntities.BELangstrothStack"), "CalculateRoomness");
+        yield return AccessTools.Method(fgcAssembly.GetType("FromGoldenCombs.BlockEntities.BECeramicBroodPot"), "CalculateRoomness");
+        yield return AccessTools.Method(fgcAssembly.GetType("FromGoldenCombs.BlockEntities.BEFGCBeehive"), "CalculateRoomness");
+        yield return AccessTools.Method(fgcAssembly.GetType("FromGoldenCombs.BlockEntities.BELangstrothStack"), "CalculateRoomness");
     }
 
     /// <summary>

@@ -19,16 +19,16 @@ namespace Shadehouse.Code.Compatibility.FromGoldenCombs;
 public static class GetGreenhouseBonus_Patch
 {
     [HarmonyTargetMethods]
-    static IEnumerable<MethodBase> CalculateMethods()
+    static IEnumerable<MethodBase> TargetMethods()
     {
-        Assembly fgcAss = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(assembly => assembly.GetName().Name == "FromGoldenCombs");
-        if (fgcAss is null) throw new MissingSatelliteAssemblyException(
+        Assembly fgcAssembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(assembly => assembly.GetName().Name == "FromGoldenCombs");
+        if (fgcAssembly is null) throw new MissingSatelliteAssemblyException(
             "BECeramicBroodPot_Patches - FGC mod is loaded but could not find FromGoldenCombs Assembly"
         );
 
-        yield return AccessTools.Method(fgcAss.GetType("FromGoldenCombs.BlockEntities.BECeramicBroodPot"), "GetGreenhouseBonus");
-        yield return AccessTools.Method(fgcAss.GetType("FromGoldenCombs.BlockEntities.BEFGCBeehive"), "GetGreenhouseBonus");
-        yield return AccessTools.Method(fgcAss.GetType("FromGoldenCombs.BlockEntities.BELangstrothStack"), "GetGreenhouseBonus");
+        yield return AccessTools.Method(fgcAssembly.GetType("FromGoldenCombs.BlockEntities.BECeramicBroodPot"), "GetGreenhouseBonus");
+        yield return AccessTools.Method(fgcAssembly.GetType("FromGoldenCombs.BlockEntities.BEFGCBeehive"), "GetGreenhouseBonus");
+        yield return AccessTools.Method(fgcAssembly.GetType("FromGoldenCombs.BlockEntities.BELangstrothStack"), "GetGreenhouseBonus");
     }
 
     /// <summary>
