@@ -1,4 +1,4 @@
-// Jobs 4 to 7: beehives, farmland and crops, fruit trees and wild berry bushes in the sample
+// Beehives, farmland and crops, fruit trees and wild berry bushes in the sample
 // world's shadehouse (x 1-4), greenhouse (x 8-11) and open field (x 14-17).
 using System;
 using System.Collections.Generic;

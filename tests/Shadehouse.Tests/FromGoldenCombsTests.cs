@@ -1,4 +1,4 @@
-// Job 8: the FromGoldenCombs hives (C, H, K in the sample world's second row) follow the room. The
+// The FromGoldenCombs hives (C, H, K in the sample world's second row) follow the room. The
 // example runs in its own process, so this one never loads the FromGoldenCombs assembly.
 using System;
 using System.Diagnostics;

@@ -1,4 +1,4 @@
-// Jobs 2 and 3: the replaced room search classes rooms by their roofs; leaves that give shade
+// The replaced room search classes rooms by their roofs; leaves that give shade
 // close a room.
 using Shadehouse;
 using Vintagestory.GameContent;

@@ -1,4 +1,4 @@
-// Job 1: Start loads the config, sets the world config key, registers ShadeLeaves when enabled and
+// Start loads the config, sets the world config key, registers ShadeLeaves when enabled and
 // patches once; Dispose removes the patches.
 using System;
 using System.IO;
